@@ -478,7 +478,7 @@ namespace MSeriesControllerGUI
             // SortedDictionary enumerates by key, so entries are listed by error code, not by
             // time.
             foreach (KeyValuePair<UInt32, DateTime> entry in aeErrs) {
-                string entryHeader = entry.Value.ToString("HH:mm::ss tt") + " Code x" + entry.Key.ToString("X8") + "\n";
+                string entryHeader = entry.Value.ToString("HH:mm:ss tt") + " Code x" + entry.Key.ToString("X8") + "\n";
 
                 // extract the multibyte code (top 16 bits represent the class of error, lower 16 bits represent the specific error in the class)
                 UInt32 uClass = entry.Key >> 16;

@@ -29,7 +29,7 @@ namespace MSeriesControllerGUI
         public void setUpTrayNotifyIconElements() {
             nIcon.Icon = Properties.Resources.m_series_logo_VkY_icon;
             nIcon.Visible = true;
-            nIcon.Click += new EventHandler(handleIconClick);
+            nIcon.MouseClick += new MouseEventHandler(handleIconClick);
             nIcon.BalloonTipClicked += new EventHandler(btClicked);
 
             contextMenuForTrayIcon.MenuItems.AddRange(new[] { menuItemToShowTheWindow, menuItemForQuitting });
@@ -76,7 +76,8 @@ namespace MSeriesControllerGUI
         /// A left click toggles the window: it hides the window if it is shown, or activates it if
         /// it is not.
         /// </summary>
-        private void handleIconClick(Object sender, EventArgs e) {
+        private void handleIconClick(Object sender, MouseEventArgs e) {
+            if (e.Button != MouseButtons.Left) return;
             if (handleToControlMainWindow.IsVisible) {
                 handleToControlMainWindow.Hide();
             } else {

@@ -27,7 +27,7 @@ namespace MSeriesControllerGUI
         /// twice.
         /// </summary>
         public void setUpTrayNotifyIconElements() {
-            nIcon.Icon = Properties.Resources.m_series_logo_VkY_icon;
+            nIcon.Icon = Properties.Resources.m_series_logo_icon;
             nIcon.Visible = true;
             nIcon.MouseClick += new MouseEventHandler(handleIconClick);
             nIcon.BalloonTipClicked += new EventHandler(btClicked);

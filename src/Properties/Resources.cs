@@ -8,9 +8,9 @@ namespace MSeriesControllerGUI.Properties
         /// <summary>
         /// The tray icon, a blank placeholder.
         /// </summary>
-        internal static System.Drawing.Icon m_series_logo_VkY_icon
+        internal static System.Drawing.Icon m_series_logo_icon
         {
-            get { return new System.Drawing.Icon(typeof(Resources).Assembly.GetManifestResourceStream("m_series_logo_VkY_icon.ico")); }
+            get { return new System.Drawing.Icon(typeof(Resources).Assembly.GetManifestResourceStream("m_series_logo_icon.ico")); }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace MSeriesControllerGUI
         public static extern int MSeriesGetDevice(UInt32 n, ref UInt32 devRef);
 
         [DllImport(kDllPath, CallingConvention = CallingConvention.StdCall)]
-        public static extern int MSeriesGetDiagnostics(UInt32 devRef, ref Int32 oMinUSBLat, ref Int32 oMaxUSBLat, ref Int32 oMinCBus, ref Int32 oMaxCBus);
+        public static extern int MSeriesGetDiagnostics(UInt32 devRef, ref Int32 errorFlags, ref Int32 latDpc, ref Int32 latIso, ref Int32 downstreamUsbState);
 
         /// <summary>
         /// The native side writes into these caller-allocated buffers, so each one must already be
@@ -64,10 +64,10 @@ namespace MSeriesControllerGUI
         public static extern int MSeriesEnableLowLatencyMode(UInt32 devRef, Boolean enable);
 
         [DllImport(kDllPath, CallingConvention = CallingConvention.StdCall)]
-        public static extern int MSeriesSetWaveInEnables(UInt32 devRef, UInt32 xso1x);
+        public static extern int MSeriesSetWaveInEnables(UInt32 devRef, UInt32 waveInEnables);
 
         [DllImport(kDllPath, CallingConvention = CallingConvention.StdCall)]
-        public static extern int MSeriesSetWaveOutEnables(UInt32 devRef, UInt32 xso1x);
+        public static extern int MSeriesSetWaveOutEnables(UInt32 devRef, UInt32 waveOutEnables);
         
         [DllImport(kDllPath, CallingConvention = CallingConvention.StdCall)]
         public static extern int MSeriesGetWaveSRCEnabled(UInt32 devRef, ref UInt32 outEnabled);

@@ -133,13 +133,13 @@ namespace MSeriesControllerGUI
         public void OnDiagnosticsTimer(object source, ElapsedEventArgs e)
         {
             bool bufferStatusOk = true;
-            UInt32 devIndex = 0;
+            UInt32 devRef = 0;
             Int32 latMax = 0;
 
             // get the current worst case DPC latencies
-            if (MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex) == 0) {
+            if (MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef) == 0) {
                  Int32 errorFlags = 0, latDpc = 0, latIso = 0, downstreamUsbState = 0;
-                if (MSeriesDLLWrapper.MSeriesGetDiagnostics(devIndex, ref errorFlags, ref latDpc, ref latIso, ref downstreamUsbState) == 0) {
+                if (MSeriesDLLWrapper.MSeriesGetDiagnostics(devRef, ref errorFlags, ref latDpc, ref latIso, ref downstreamUsbState) == 0) {
                     // If either DLL call fails or this flag is reported, bufferStatusOk stays true
                     // and latMax stays 0. The warning is then hidden and dpcLatencyMax drops to 0.
                     if (errorFlags != 64) {         // driver not loaded
@@ -242,15 +242,15 @@ namespace MSeriesControllerGUI
 
             if (indexOfSelectedSampleRate == -1) return;
 
-            UInt32 devIndex = 0;
-            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
+            UInt32 devRef = 0;
+            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
 
             // sampleRateList is filled from Possible_Sample_Rates in the same order, so a ComboBox
             // index is also an index into this array.
             UInt32 chosenSampleRate = Possible_Sample_Rates[indexOfSelectedSampleRate];
             Console.WriteLine("User has selected index " + indexOfSelectedSampleRate + ", sample rate " + chosenSampleRate + " Hz");
 
-            Console.WriteLine("C DLL call MSeriesSetSampleRate returned : " + MSeriesDLLWrapper.MSeriesSetSampleRate(devIndex, chosenSampleRate));
+            Console.WriteLine("C DLL call MSeriesSetSampleRate returned : " + MSeriesDLLWrapper.MSeriesSetSampleRate(devRef, chosenSampleRate));
         }
 
         private void handleBufferSizeChangedFromGUI(object sender, SelectionChangedEventArgs e)
@@ -261,8 +261,8 @@ namespace MSeriesControllerGUI
 
             if (indexOfSelectedBufferSize == -1) return;
 
-            UInt32 devIndex = 0;
-            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
+            UInt32 devRef = 0;
+            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
 
             // check indexOfSelectedBufferSize is less than number of elements available in currentlyUsedAudioBufferSizeList -- to avoid a crash later
             if (indexOfSelectedBufferSize >= currentlyUsedAudioBufferSizeList.Count()) indexOfSelectedBufferSize = currentlyUsedAudioBufferSizeList.Count() - 1;
@@ -274,7 +274,7 @@ namespace MSeriesControllerGUI
 
             Console.WriteLine("User has selected index " + indexOfSelectedBufferSize + ", buffer size " + chosenSize + " samples");
 
-            Console.WriteLine("C DLL call MSeriesSetHostBufferSize returned : " + MSeriesDLLWrapper.MSeriesSetHostBufferSize(devIndex, chosenSize));
+            Console.WriteLine("C DLL call MSeriesSetHostBufferSize returned : " + MSeriesDLLWrapper.MSeriesSetHostBufferSize(devRef, chosenSize));
 
         }
 
@@ -367,11 +367,11 @@ namespace MSeriesControllerGUI
             byte[] device_name_cStrBuffer = Enumerable.Repeat((byte)0, 32).ToArray();
 
             bool indicationOfAttachedDevice = false;
-            UInt32 devIndex = 0;
+            UInt32 devRef = 0;
 
-            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
+            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
             //Get name, serial #, firmware version from C dll
-            indicationOfAttachedDevice = MSeriesDLLWrapper.MSeriesGetDeviceInfo(devIndex, firmware_version_cStrBuffer, serial_number_cStrBuffer, device_name_cStrBuffer) == 0;
+            indicationOfAttachedDevice = MSeriesDLLWrapper.MSeriesGetDeviceInfo(devRef, firmware_version_cStrBuffer, serial_number_cStrBuffer, device_name_cStrBuffer) == 0;
 
             Console.WriteLine("Device attached in recent test: "+ indicationOfAttachedDevice);
 
@@ -572,8 +572,8 @@ namespace MSeriesControllerGUI
             // return after this point must clear the flag again.
             fUpdatingUIFromCode = true;
 
-            UInt32 devIndex = 0;
-            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
+            UInt32 devRef = 0;
+            MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
 
             //Sample rate query
             uint currentSampleRateFromDLL = 0;
@@ -581,7 +581,7 @@ namespace MSeriesControllerGUI
             uint currentXSO1X = 0;  // use lowest latency mode
             uint currentWaveIn = 0;
             uint currentWaveOut = 0;
-            MSeriesDLLWrapper.MSeriesGetCurrentState(devIndex, ref currentSampleRateFromDLL, ref currentHostBufferSizeFromDLL, ref currentXSO1X, ref currentWaveIn, ref currentWaveOut);
+            MSeriesDLLWrapper.MSeriesGetCurrentState(devRef, ref currentSampleRateFromDLL, ref currentHostBufferSizeFromDLL, ref currentXSO1X, ref currentWaveIn, ref currentWaveOut);
             int indexOfSampleRateReportedByDLL = sampleRateList.IndexOf(currentSampleRateFromDLL);
 
             // retrieve the low latency - safety offset setting
@@ -644,7 +644,7 @@ namespace MSeriesControllerGUI
 
             // update the current state of the WaveLock SR convert checkbox
             UInt32 waveSRCEnabled = 0;
-            if (MSeriesDLLWrapper.MSeriesGetWaveSRCEnabled(devIndex, ref waveSRCEnabled) == 0) {
+            if (MSeriesDLLWrapper.MSeriesGetWaveSRCEnabled(devRef, ref waveSRCEnabled) == 0) {
                 this.Dispatcher.Invoke(() =>
                 {
                     // The mapping is inverted: a value of 0 checks the box.
@@ -738,10 +738,10 @@ namespace MSeriesControllerGUI
             if(this.IsInitialized && !thisIsAPrematureUIEvent())
             {
                 bool useLowLatencyMode = (useLowestLatencySafetyOffsets.IsChecked == true);
-                UInt32 devIndex = 0;
-                MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
+                UInt32 devRef = 0;
+                MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
 
-                Console.WriteLine("C DLL call MSeriesEnableLowLatencyMode returned : " + MSeriesDLLWrapper.MSeriesEnableLowLatencyMode(devIndex, useLowLatencyMode));
+                Console.WriteLine("C DLL call MSeriesEnableLowLatencyMode returned : " + MSeriesDLLWrapper.MSeriesEnableLowLatencyMode(devRef, useLowLatencyMode));
             }
         }
 
@@ -752,9 +752,9 @@ namespace MSeriesControllerGUI
                 if (lockWaveSR.IsChecked == false) {
                     wslChecked = 1;
                 }
-                UInt32 devIndex = 0;
-                MSeriesDLLWrapper.MSeriesGetDevice(0, ref devIndex);
-                Console.WriteLine("C DLL call MSeriesSetWaveSRCEnabled returned: " + MSeriesDLLWrapper.MSeriesSetWaveSRCEnabled(devIndex, wslChecked));
+                UInt32 devRef = 0;
+                MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
+                Console.WriteLine("C DLL call MSeriesSetWaveSRCEnabled returned: " + MSeriesDLLWrapper.MSeriesSetWaveSRCEnabled(devRef, wslChecked));
             }
         }
 

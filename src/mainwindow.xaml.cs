@@ -146,19 +146,17 @@ namespace MSeriesControllerGUI
                         // Example: latDpc 3 gives (3 - 1) * 125 = 250 usec. A latDpc of 0 or 1
                         // gives a zero or negative product, which the floor raises to 125 usec.
                         latMax = Math.Max((latDpc - 1) * 125, 125);             // DPC latency is in 125 usec steps (-1 means all DPC times are zero)
-                        double latMaxDouble = (double)latMax;
-                        double latIsoDouble = (double)latIso;
                         // Both terms are in microseconds, so the division by one million below
                         // yields seconds; e.g. 250 + 300 = 550 usec becomes 0.00055 s.
-                        double latMaxNanoSec = latMaxDouble + latIsoDouble;     // add DPC latency plus ISO latency from downstream device
-                        double latInSec = latMaxNanoSec / 1000000.0;            // convert to sec
+                        double latMaxMicroSec = (double)latMax + latIso;        // add DPC latency plus ISO latency from downstream device
+                        double latInSec = latMaxMicroSec / 1000000.0;           // convert to sec
                         // curSampleRate is only ever set to 48000 or to a rate found in
                         // sampleRateList, so this division never sees zero.
-                        double bufferSizeInSec = (double)curBufferSize / (double)curSampleRate;
+                        double bufferSizeInSec = (double)curBufferSize / curSampleRate;
                         // The warning shows only when latency exceeds 1.2 times the duration of
                         // one buffer. Example: 128 samples at 48000 Hz last 0.00267 s, so the
                         // limit is 0.0032 s and 550 usec passes.
-                        bufferStatusOk = ((1.2 * bufferSizeInSec) > latInSec) ? true : false;
+                        bufferStatusOk = (1.2 * bufferSizeInSec) > latInSec;
                     }
                 }
             }

@@ -35,11 +35,9 @@ namespace MSeriesControllerGUI
                 Console.WriteLine("Instance of MSeries app already running!");
                 Console.WriteLine("Bringing other window instance to the front");
 
-                IntPtr handle;
-
                 // Matches the exact title; with no match the handle is zero and both calls below
                 // return false.
-                handle = FindWindow(null, "FENSANIA M-Series"); // Find window given string lpWindowName (window title)
+                IntPtr handle = FindWindow(null, "FENSANIA M-Series"); // Find window given string lpWindowName (window title)
 
                 Console.WriteLine("Handle to other window address: " + handle.ToString());
                 // 1 is SW_SHOWNORMAL, which restores a minimized window before it is brought

@@ -343,9 +343,7 @@ namespace MSeriesControllerGUI
         private bool GetDriverVersion() {
             // go get the driver version
             byte[] driverVersion = Enumerable.Repeat((byte)0, 32).ToArray();
-            bool driverVersionAvailable = false;
-
-            driverVersionAvailable = MSeriesDLLWrapper.MSeriesGetDriverVersion(driverVersion) == 0;
+            bool driverVersionAvailable = MSeriesDLLWrapper.MSeriesGetDriverVersion(driverVersion) == 0;
 
             if (driverVersionAvailable) {
                 // driver version is available
@@ -364,12 +362,11 @@ namespace MSeriesControllerGUI
             byte[] serial_number_cStrBuffer = Enumerable.Repeat((byte)0, 32).ToArray();
             byte[] device_name_cStrBuffer = Enumerable.Repeat((byte)0, 32).ToArray();
 
-            bool indicationOfAttachedDevice = false;
             UInt32 devRef = 0;
 
             MSeriesDLLWrapper.MSeriesGetDevice(0, ref devRef);
             //Get name, serial #, firmware version from C dll
-            indicationOfAttachedDevice = MSeriesDLLWrapper.MSeriesGetDeviceInfo(devRef, firmware_version_cStrBuffer, serial_number_cStrBuffer, device_name_cStrBuffer) == 0;
+            bool indicationOfAttachedDevice = MSeriesDLLWrapper.MSeriesGetDeviceInfo(devRef, firmware_version_cStrBuffer, serial_number_cStrBuffer, device_name_cStrBuffer) == 0;
 
             Console.WriteLine("Device attached in recent test: "+ indicationOfAttachedDevice);
 
@@ -549,9 +546,7 @@ namespace MSeriesControllerGUI
         //To have the GUI accurately reflect the state of the hardware/ProControl Backend
         public void retrieveAllValuesFromDLLAndUpdateGUI()
         {
-            bool valueReturnedByDevice = false;
-
-            valueReturnedByDevice = ProbeDeviceForInfoAndIndicateIfItIsConnected();
+            bool valueReturnedByDevice = ProbeDeviceForInfoAndIndicateIfItIsConnected();
             handlePossibleDeviceOnlineOfflineStateChange(valueReturnedByDevice);
 
             // hide the buffer size warning, until the buffer size check determines it's needed

@@ -450,7 +450,7 @@ namespace MSeriesControllerGUI
             // first report; e.g. reports at 10:00:00.000 and 10:00:02.500 store 2500. aeErrs keeps
             // only the latest time per code, so repeated reports collapse into one entry.
             // The driver may call from another thread, so both lists are written on the main
-            // thread too, where the diagnostics text and the Clear button read and empty them.
+            // thread, where the diagnostics text and the Clear button read and empty them.
 
             // update the diagnostics window (if it's open) on the main thread
             this.Dispatcher.Invoke(() => {
